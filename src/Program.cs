@@ -68,7 +68,8 @@ CREATE TABLE IF NOT EXISTS `hinotas` (
                     EnsureVcRedistX64();
                     // Only runs when no MySQL service exists. It deletes the whole data folder,
                     // including any databases in it, under every Program Files directory starting
-                    // with "MariaDB".
+                    // with "MariaDB" whose bin folder is gone, so an installed server keeps its
+                    // data.
                     CleanLeftoverMariaDbFolder();
                     // An explicit --port is passed to the installer as given, even if it is taken.
                     if (!portExplicit && IsPortInUse(port)) {
@@ -196,7 +197,7 @@ CREATE TABLE IF NOT EXISTS `hinotas` (
             string[] dirs = Directory.GetDirectories(progFiles, "MariaDB*");
             foreach (string dir in dirs) {
                 string dataDir = Path.Combine(dir, "data");
-                if (Directory.Exists(dataDir)) {
+                if (Directory.Exists(dataDir) && !Directory.Exists(Path.Combine(dir, "bin"))) {
                     Console.WriteLine("Limpiando carpeta residual de intento previo: " + dataDir);
                     Directory.Delete(dataDir, true);
                 }

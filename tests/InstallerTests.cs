@@ -75,6 +75,12 @@ namespace PelvaBex.Tests {
         public void FreshInstallSetsUpServerDatabaseAndSettings() {
             string leftover = Path.Combine(root, "Program Files", "MariaDB 12.0", "data");
             Directory.CreateDirectory(leftover);
+            // A working install under the MSI's default service name keeps its databases.
+            string working = Path.Combine(root, "Program Files", "MariaDB 11.4");
+            Directory.CreateDirectory(Path.Combine(working, "bin"));
+            Directory.CreateDirectory(Path.Combine(working, "data", "clientes"));
+            Directory.CreateDirectory(Path.Combine(root, "Windows", "services"));
+            File.WriteAllText(Path.Combine(root, "Windows", "services", "MariaDB"), "");
 
             (int exitCode, string output) = Run("--password=secreto");
 
@@ -84,6 +90,7 @@ namespace PelvaBex.Tests {
             Assert.Contains("Port     : 3306", output);
             Assert.True(File.Exists(Path.Combine(root, "Windows", "System32", "vcruntime140_1.dll")));
             Assert.False(Directory.Exists(leftover));
+            Assert.True(Directory.Exists(Path.Combine(working, "data", "clientes")));
             string[] ini = File.ReadAllLines(MyIni);
             int header = Array.IndexOf(ini, "[mysqld]");
             Assert.Equal(new[] { "skip_ssl", "innodb_strict_mode=0", "sql_mode=NO_ENGINE_SUBSTITUTION" }, ini[(header + 1)..(header + 4)]);
