@@ -222,8 +222,8 @@ CREATE TABLE IF NOT EXISTS `hinotas` (
                 string quotedPassword = "\"" + (password ?? "").Replace("\"", "\"\"") + "\"";
                 // The password and port reach the server only on a fresh install. With an existing
                 // service, RunSqlSetup still logs in with whatever password was passed.
-                string msiExec = "/i \"" + tempMsi + "\" SERVICENAME=MySQL PASSWORD=" + quotedPassword + " PORT=" + port + " UTF8=1 /passive /l*v \"" + logPath + "\"";
-                ProcessStartInfo psi = new ProcessStartInfo("msiexec.exe", msiExec) {
+                string msiArgs = "/i \"" + tempMsi + "\" SERVICENAME=MySQL PASSWORD=" + quotedPassword + " PORT=" + port + " UTF8=1 /passive /l*v \"" + logPath + "\"";
+                ProcessStartInfo psi = new ProcessStartInfo("msiexec.exe", msiArgs) {
                     UseShellExecute = false
                 };
                 using (Process p = Process.Start(psi)) {
