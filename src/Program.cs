@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -137,10 +138,9 @@ CREATE TABLE IF NOT EXISTS `hinotas` (
         }
 
         static bool IsPortInUse(int port) {
-            System.Net.NetworkInformation.IPGlobalProperties props =
-                System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties();
+            IPGlobalProperties props = IPGlobalProperties.GetIPGlobalProperties();
             // Only active TCP listeners are checked, on any local address.
-            foreach (System.Net.IPEndPoint ep in props.GetActiveTcpListeners()) {
+            foreach (IPEndPoint ep in props.GetActiveTcpListeners()) {
                 if (ep.Port == port) {
                     return true;
                 }
